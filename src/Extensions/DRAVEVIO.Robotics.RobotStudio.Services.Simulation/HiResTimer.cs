@@ -1,4 +1,4 @@
-using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
+using ABB.Robotics.RobotStudio.Diagnostics;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;

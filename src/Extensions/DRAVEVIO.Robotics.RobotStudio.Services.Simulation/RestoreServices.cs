@@ -1,6 +1,6 @@
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
+using ABB.Robotics.Math;
+using ABB.Robotics.RobotStudio;
+using ABB.Robotics.RobotStudio.Stations;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.RobApi.Retained;
@@ -154,7 +154,7 @@ namespace RobotStudio.Services.Simulation
 
 		object ParseValue(ProjectObject prjObj, string value, Type type)
 		{
-			if (type.FullName.StartsWith("DRAVEVIO.Robotics.RobotStudio"))
+			if (type.FullName.StartsWith("ABB.Robotics.RobotStudio"))
 				return prjObj.ContainingProject.GetObjectFromUniqueId(value);
 
 			if (type.IsArray)
