@@ -257,11 +257,8 @@ namespace RobotStudio.Services.Simulation
                 {
                     if (StationsHelper.RaiseSimulatorEvaluateTrigger(entry.EventTableTrigger, simTime))
                     {
-                        foreach (EventTableAction action in entry.EventTableActions)
-                        {
-                            await ExecuteActions(entry, null);
-                            _listCustomTriggerEntry.Remove(entry);
-                        }
+                        await ExecuteActions(entry, null);
+                        _listCustomTriggerEntry.Remove(entry);
                     }
                 }
             }

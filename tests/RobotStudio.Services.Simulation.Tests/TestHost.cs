@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using ABB.Robotics.RobotStudio;
 using ABB.Robotics.RobotStudio.Stations;
 using RobotStudio.API.Internal;
 using Xunit;
@@ -88,6 +89,38 @@ namespace RobotStudio.Services.Simulation.Tests
 		{
 			for (int i = 0; i < count; i++)
 				await Service.StepSimulation();
+		}
+
+		public void Signals(params string[] names)
+		{
+			foreach (var name in names)
+				Station.IOSignals.Add(new IOSignal(name, IOSignalType.DigitalInput));
+		}
+
+		/// <summary>A station signal's value.</summary>
+		public object this[string signal]
+		{
+			get { return Station.IOSignals[signal].Value; }
+			set { Station.IOSignals[signal].Value = value; }
+		}
+
+		public EventTableTriggerIO IO(string signal, object value = null)
+		{
+			return new EventTableTriggerIO { Controller = Station, Name = signal, Value = value };
+		}
+
+		public EventTableActionIO SetIO(string signal, object value)
+		{
+			return new EventTableActionIO { Controller = Station, Name = signal, Value = value };
+		}
+
+		public EventTableEntry Entry(EventTableTrigger trigger, params EventTableAction[] actions)
+		{
+			var entry = new EventTableEntry { EventTableTrigger = trigger };
+			foreach (var action in actions)
+				entry.EventTableActions.Add(action);
+			Config.EventTable.EventTableEntries.Add(entry);
+			return entry;
 		}
 
 		public void Dispose()
