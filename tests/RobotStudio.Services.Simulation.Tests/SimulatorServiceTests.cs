@@ -53,5 +53,59 @@ namespace RobotStudio.Services.Simulation.Tests
 				StationsHelper.SimulatorTick -= onTick;
 			}
 		});
+	
+
+		[Fact]
+		public void FullSpeedSyncedWithRealTimeStepsOnPostedTicks() => Ui.Run(async () =>
+		{
+			using (var sim = new Sim())
+			{
+				Simulator.FullSpeed = true;
+				sim.Config.VirtualTimeMode = VirtualTimeMode.VirtualTimeSyncedWithRealTime;
+				Simulator.ActiveConfiguration = sim.Config;
+				await sim.Service.StartSimulation();
+				await Task.Delay(300);
+				await sim.Service.StopSimulation();
+				Simulator.FullSpeed = false;
+				Assert.True(sim.Service.SimTime > 600, "faster than real time: " + sim.Service.SimTime);
+			}
+		});
+
+		[Fact]
+		public void RecorderRecordsFromStartToStop() => Ui.Run(async () =>
+		{
+			using (var sim = new Sim())
+			{
+				Simulator.RecordingEnabled = true;
+				await sim.StartPaused();
+				await sim.Steps(2);
+				await sim.Service.StopSimulation();
+				Simulator.RecordingEnabled = false;
+				Assert.False(SimRecorder.IsRecording);
+				Assert.Equal(new[] { 0.0, 24, 48 }, SimRecorder.LastRecording);
+			}
+		});
+
+		[Fact]
+		public void CollisionsReachTheDataRecorderUntilTheServiceIsDisposed() => Ui.Run(async () =>
+		{
+			using (var sim = new Sim())
+			{
+				var set = new CollisionSet { Name = "Set1" };
+				await sim.StartPaused();
+				await sim.Steps(2);
+				CollisionDetector.ReportCollision(set, CollisionEvent.NearMissBeginning);
+				DataRecorder.Start();
+				CollisionDetector.ReportCollision(set, CollisionEvent.CollisionBeginning);
+				var sample = Assert.Single(DataRecorder.Samples);
+				Assert.Equal(48.0, sample.Time);
+				Assert.Equal(new object[] { "Set1", CollisionEvent.CollisionBeginning }, sample.Values);
+
+				sim.Service.Dispose();
+				CollisionDetector.ReportCollision(set, CollisionEvent.CollisionEnding);
+				DataRecorder.Stop();
+				Assert.Single(DataRecorder.Samples);
+			}
+		});
 	}
 }

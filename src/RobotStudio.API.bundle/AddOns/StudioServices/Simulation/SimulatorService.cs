@@ -512,12 +512,12 @@ namespace RobotStudio.Services.Simulation
 			if (ApiServices.Physics != null && ApiServices.Physics.CanSimulate())
 				return true;
 
-			if (_currentActors.Any(act => act.GetSimulationActorState() == SimulationActorState.Running))
-				return true;
 			if (_currentActors.Any(act => act.GetSimulationActorState() == SimulationActorState.Error))
 				// We don't want to run the simulation if any actor has stopped due to 
 				// an error 
 				return false;
+			if (_currentActors.Any(act => act.GetSimulationActorState() == SimulationActorState.Running))
+				return true;
 
 			if (!_currentActors.Any(act => act.GetSimulationActorState() == SimulationActorState.Ready))
 				// We don't want to run till end of time to the mock controller.
