@@ -126,7 +126,6 @@ namespace RobotStudio.Services.RobApi.Retained
 {
 	public class RobRetainedIOSignal
 	{
-		public string Name { get; set; }
 		public RobIOSignalType Type { get; set; }
 		public bool IsAnalog => Type == RobIOSignalType.AnalogInput || Type == RobIOSignalType.AnalogOutput;
 		/// <summary>An int for digital and group signals, a double for analog ones.</summary>
@@ -145,7 +144,7 @@ namespace RobotStudio.Services.RobApi.Retained
 
 		public RobRetainedIOSignal Add(string name, RobIOSignalType type)
 		{
-			var signal = new RobRetainedIOSignal { Name = name, Type = type };
+			var signal = new RobRetainedIOSignal { Type = type };
 			signal.Value = signal.IsAnalog ? (object)0.0 : 0;
 			return _signals[name] = signal;
 		}

@@ -56,7 +56,7 @@ namespace ABB.Robotics.RobotStudio.Stations
 		{
 			if (!AttachmentModeler.TestAttachment(this, child))
 				return false;
-			ContainingProject.Attachments.Add(new Attachment { AttachmentParent = this, AttachmentChild = (ProjectObject)child, Offset = offset });
+			ContainingProject.Attachments.Add(new Attachment { AttachmentParent = this, AttachmentChild = (ProjectObject)child });
 			if (mount && child is IHasTransform)
 				((IHasTransform)child).Transform.GlobalMatrix = Transform.GlobalMatrix * offset;
 			return true;
@@ -198,7 +198,6 @@ namespace ABB.Robotics.RobotStudio.Stations
 	{
 		public ProjectObject AttachmentParent { get; set; }
 		public ProjectObject AttachmentChild { get; set; }
-		public Matrix4 Offset { get; set; }
 	}
 
 	public static class AttachmentHelper
