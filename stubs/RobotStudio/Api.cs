@@ -2,7 +2,6 @@
 // smart component service, the controller service) and the interfaces that they implement.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -125,7 +124,7 @@ namespace RobotStudio.API.Internal
 			var signal = ctrl.IOConfiguration.GetSignal(name);
 			if (signal == null)
 				return Task.FromResult(false);
-			signal.Value = signal.IsAnalog ? (object)Convert.ToDouble(value, CultureInfo.InvariantCulture) : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+			signal.Value = value;
 			Dictionary<string, string[]> subscriptions;
 			if (_subscriptions.TryGetValue(ctrl, out subscriptions) && subscriptions.Values.Any(s => s.Contains(name)))
 				ControllerHelper.RaiseIOEvent(ctrl, name, signal.Value);

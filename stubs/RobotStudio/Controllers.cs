@@ -128,8 +128,14 @@ namespace RobotStudio.Services.RobApi.Retained
 	{
 		public RobIOSignalType Type { get; set; }
 		public bool IsAnalog => Type == RobIOSignalType.AnalogInput || Type == RobIOSignalType.AnalogOutput;
+		private object _value;
+
 		/// <summary>An int for digital and group signals, a double for analog ones.</summary>
-		public object Value { get; set; }
+		public object Value
+		{
+			get { return _value; }
+			set { _value = ABB.Robotics.RobotStudio.IOSignal.TypedValue(IsAnalog, value); }
+		}
 		public RobIOSignalValue LogicalValue => new RobIOSignalValue
 		{
 			IsDigital = !IsAnalog,
@@ -144,9 +150,7 @@ namespace RobotStudio.Services.RobApi.Retained
 
 		public RobRetainedIOSignal Add(string name, RobIOSignalType type)
 		{
-			var signal = new RobRetainedIOSignal { Type = type };
-			signal.Value = signal.IsAnalog ? (object)0.0 : 0;
-			return _signals[name] = signal;
+			return _signals[name] = new RobRetainedIOSignal { Type = type, Value = 0 };
 		}
 
 		public RobRetainedIOSignal GetSignal(string name)

@@ -131,7 +131,7 @@ namespace ABB.Robotics.RobotStudio
 		{
 			Name = name;
 			SignalType = signalType;
-			_value = IsAnalog ? (object)0.0 : 0;
+			_value = TypedValue(IsAnalog, 0);
 		}
 
 		public IOSignalType SignalType { get; }
@@ -144,12 +144,18 @@ namespace ABB.Robotics.RobotStudio
 			get { return _value; }
 			set
 			{
-				var v = IsAnalog ? (object)Convert.ToDouble(value, CultureInfo.InvariantCulture) : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+				var v = TypedValue(IsAnalog, value);
 				if (Equals(v, _value))
 					return;
 				_value = v;
 				(Parent as Station)?.OnIOSignalValueChanged(this);
 			}
+		}
+
+		/// <summary>A signal value as a double for analog signals, an int for the others.</summary>
+		internal static object TypedValue(bool analog, object value)
+		{
+			return analog ? (object)Convert.ToDouble(value, CultureInfo.InvariantCulture) : Convert.ToInt32(value, CultureInfo.InvariantCulture);
 		}
 
 		public bool TrySetValue(object value)
