@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using ABB.Robotics.Math;
 using ABB.Robotics.RobotStudio;
@@ -11,7 +12,7 @@ namespace RobotStudio.Services.Simulation.Tests
 	public class RestoreTests
 	{
 		[Fact]
-		public void RestoresObjectAndControllerStates()
+		public async Task RestoresObjectAndControllerStates()
 		{
 			var station = new Station();
 			var sc = new SmartComponent { UniqueId = "sc" };
@@ -47,7 +48,7 @@ namespace RobotStudio.Services.Simulation.Tests
 					<PersVariabel symbolURL='RAPID/T_ROB1/Module1/nCount' value='7' />
 				</ControllerState>
 			</ObjectStates></SavedState>");
-			new SavedStateServices().RestoreStates(station, doc).Wait();
+			await new SavedStateServices().RestoreStates(station, doc);
 
 			Assert.Equal(5, sc.Properties["Count"].Value);
 			Assert.Same(part, sc.Properties["Target"].Value);
@@ -64,7 +65,7 @@ namespace RobotStudio.Services.Simulation.Tests
 		}
 
 		[Fact]
-		public void RestoresAttachmentParent()
+		public async Task RestoresAttachmentParent()
 		{
 			var station = new Station();
 			var oldParent = new Part { UniqueId = "old" };
@@ -77,7 +78,7 @@ namespace RobotStudio.Services.Simulation.Tests
 			var doc = XDocument.Parse(@"<SavedState><ObjectStates><StandardState objectId='child'>
 				<AttachmentParent parentId='new' matrix='1 0 0 0 0 1 0 5 0 0 1 0 0 0 0 1' />
 			</StandardState></ObjectStates></SavedState>");
-			new SavedStateServices().RestoreStates(station, doc).Wait();
+			await new SavedStateServices().RestoreStates(station, doc);
 
 			var attachment = Assert.Single(station.Attachments);
 			Assert.Same(newParent, attachment.AttachmentParent);
