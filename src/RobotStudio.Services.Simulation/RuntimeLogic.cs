@@ -228,42 +228,47 @@ namespace RobotStudio.Services.Simulation
                 return;
             }
             _executingTick = true;
-            _simulationTime = simTime;
-
-            // Collisions
-            if (_listCollisionEvents.Count > 0)
+            try
             {
-                await ExecuteTriggerCollisions();
-            }
-            _listCollisionEvents.Clear();
+                _simulationTime = simTime;
 
-            // IO Connections
-            PollGroupSignals();
-            if (_listIOEvents.Count > 0 || _mapIOTimers.Count > 0)
-            {
-                await ExecuteTriggerIOs();
-            }
-
-            // Mechanical Poses
-            if (_listMechanicalPoses.Count != 0)
-            {
-                ExecuteMechanismMove();
-            }
-
-            // Custom triggers
-            if (_listCustomTriggerEntry.Count > 0)
-            {
-                foreach (var entry in _listCustomTriggerEntry.ToList())
+                // Collisions
+                if (_listCollisionEvents.Count > 0)
                 {
-                    if (StationsHelper.RaiseSimulatorEvaluateTrigger(entry.EventTableTrigger, simTime))
+                    await ExecuteTriggerCollisions();
+                }
+                _listCollisionEvents.Clear();
+
+                // IO Connections
+                PollGroupSignals();
+                if (_listIOEvents.Count > 0 || _mapIOTimers.Count > 0)
+                {
+                    await ExecuteTriggerIOs();
+                }
+
+                // Mechanical Poses
+                if (_listMechanicalPoses.Count != 0)
+                {
+                    ExecuteMechanismMove();
+                }
+
+                // Custom triggers
+                if (_listCustomTriggerEntry.Count > 0)
+                {
+                    foreach (var entry in _listCustomTriggerEntry.ToList())
                     {
-                        await ExecuteActions(entry, null);
-                        _listCustomTriggerEntry.Remove(entry);
+                        if (StationsHelper.RaiseSimulatorEvaluateTrigger(entry.EventTableTrigger, simTime))
+                        {
+                            await ExecuteActions(entry, null);
+                            _listCustomTriggerEntry.Remove(entry);
+                        }
                     }
                 }
             }
-
-            _executingTick = false;
+            finally
+            {
+                _executingTick = false;
+            }
         }
         #endregion API
 
@@ -607,7 +612,9 @@ namespace RobotStudio.Services.Simulation
                     {
                         if (ioEntry.TableEntry.EventTableTrigger as EventTableTriggerLogic != null)
                         {
+                            // Logic entries are evaluated as a whole below, not on a single operand
                             setExecuteConnections.Add(ioEntry.TableEntry);
+                            continue;
                         }
 
                         bool doExecute = false;

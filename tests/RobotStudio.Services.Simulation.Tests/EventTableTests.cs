@@ -36,18 +36,21 @@ namespace RobotStudio.Services.Simulation.Tests
 		{
 			using (var sim = new Sim())
 			{
-				sim.Signals("a", "b", "and", "or", "not", "delayed");
+				sim.Signals("a", "b", "and", "or", "not", "delayed", "late");
 				Func<EventLogicOperator, EventTableTrigger> logic = op => new EventTableTriggerLogic { Operator = op, Operand1 = sim.IO("a"), Operand2 = sim.IO("b"), Delay = 0.1 };
 				sim.Entry(logic(EventLogicOperator.And), sim.SetIO("and", null));
 				sim.Entry(logic(EventLogicOperator.Or), sim.SetIO("or", null));
 				sim.Entry(logic(EventLogicOperator.Not), sim.SetIO("not", null));
 				sim.Entry(logic(EventLogicOperator.Timer), sim.SetIO("delayed", null));
+				// an operand with a value still waits for the timer
+				sim.Entry(new EventTableTriggerLogic { Operator = EventLogicOperator.Timer, Operand1 = sim.IO("a", 1), Delay = 0.1 }, sim.SetIO("late", 1));
 				Func<string> outputs = () => string.Join(" ", new[] { "and", "or", "not", "delayed" }.Select(s => sim[s]));
 				await sim.StartPaused();
 
 				sim["a"] = 1;
 				await sim.Steps(1);
 				Assert.Equal("0 1 0 0", outputs());
+				Assert.Equal(0, sim["late"]);
 				sim["b"] = 1;
 				await sim.Steps(1);
 				Assert.Equal("1 1 0 0", outputs());
@@ -245,6 +248,24 @@ namespace RobotStudio.Services.Simulation.Tests
 				await sim.Steps(2);
 				Assert.Equal(1, controller.IOConfiguration.GetSignal("doGrip").Value);
 				Assert.Equal(1, gripper.IOSignals["diGrip"].Value);
+			}
+		});
+
+		[Fact]
+		public void FailedControllerWriteLeavesLaterTicksWorking() => Ui.Run(async () =>
+		{
+			using (var sim = new Sim())
+			{
+				sim.Signals("go");
+				var controller = new RsIrc5Controller();
+				sim.Entry(sim.IO("go", 1), new EventTableActionIO { Controller = controller, Name = "doGrip", Value = 1 });
+				await sim.StartPaused();
+				sim["go"] = 1;
+				await sim.Steps(1);
+				// the write fails until the controller's I/O configuration holds the signal
+				var signal = controller.IOConfiguration.Add("doGrip", RobIOSignalType.DigitalOutput);
+				await sim.Steps(1);
+				Assert.Equal(1, signal.Value);
 			}
 		});
 
