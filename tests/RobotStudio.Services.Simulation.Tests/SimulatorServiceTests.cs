@@ -50,6 +50,13 @@ namespace RobotStudio.Services.Simulation.Tests
 				await sim.Service.ResetSimulation();
 				Assert.Equal(0.0, sim.Service.SimTime);
 				Assert.Equal(SimulationState.ReadyToRun, sim.Service.SimulatorState);
+
+				// a running simulation stops when its configuration goes away
+				await sim.Service.StartSimulation();
+				Simulator.ActiveConfiguration = null;
+				await Task.Delay(100);
+				Assert.Equal(SimulationState.Closing, sim.Service.SimulatorState);
+				Assert.Equal(undoSteps, UndoContext.OpenSteps);
 				StationsHelper.SimulatorTick -= onTick;
 			}
 		});

@@ -276,13 +276,13 @@ namespace RobotStudio.Services.Simulation
 		{
 			try
 			{
-				if (Simulator.ActiveConfiguration != null)
+				if (Simulator.ActiveConfiguration == null)
 				{
-					if (Simulator.ActiveConfiguration == null)
-						SetState(SimulationState.Closing);
-					else
-						await ResetSimulation();
+					await StopSimulation();
+					SetState(SimulationState.Closing);
 				}
+				else
+					await ResetSimulation();
 				UpdateSimActors();
 			}
 			catch (Exception ex)
