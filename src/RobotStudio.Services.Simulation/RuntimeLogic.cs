@@ -1227,7 +1227,7 @@ namespace RobotStudio.Services.Simulation
                 // Only simulate mech pose if the starting position of the mechanism matches any defined poses
                 return false;
             }
-            var t = GetTransititionTime(actionMechPose.Mechanism, fromPoseName, actionMechPose.ToPoseName);
+            var t = GetTransitionTime(actionMechPose.Mechanism, fromPoseName, actionMechPose.ToPoseName);
             mechPose.TransitionTime = (uint)(t.HasValue ? t.Value : 0);
 
             if (_activeMode == EventActivationMode.Always)
@@ -1299,7 +1299,7 @@ namespace RobotStudio.Services.Simulation
             return string.Empty;
         }
 
-        private uint? GetTransititionTime(Mechanism mech, string fromPoseName, string toPoseName)
+        private uint? GetTransitionTime(Mechanism mech, string fromPoseName, string toPoseName)
         {
             var transitions = mech.GetTransitionTimes().FirstOrDefault(sd => sd.Key.Length > 1 && sd.Key[0] == fromPoseName && sd.Key[1] == toPoseName);
             if (transitions.Key != null)

@@ -181,7 +181,7 @@ namespace RobotStudio.Services.Simulation
 			if (!acquired)
 			{
 				// The reentrancy lock is held
-				PauseSimulationFireAndFoget();
+				PauseSimulationFireAndForget();
 
 				// We don't reveal if we have taken the lock or not
 				return;
@@ -202,7 +202,7 @@ namespace RobotStudio.Services.Simulation
 			}
 		}
 
-		private async void PauseSimulationFireAndFoget()
+		private async void PauseSimulationFireAndForget()
 		{
 			try
 			{
