@@ -1094,14 +1094,14 @@ namespace RobotStudio.Services.Simulation
                 {
                     Part part;
                     distance = CollisionDetector.PointDistance(startPoint.Value,
-                                                                obj as ProjectObject,
+                                                                obj,
                                                                 out startPos,
                                                                 out part);
                 }
                 else
                 {
-                    distance = CollisionDetector.MinimumDistance(startObject as ProjectObject,
-                                                                    obj as ProjectObject,
+                    distance = CollisionDetector.MinimumDistance(startObject,
+                                                                    obj,
                                                                     ref startPos,
                                                                     ref compPos);
                 }
@@ -1228,7 +1228,7 @@ namespace RobotStudio.Services.Simulation
                 return false;
             }
             var t = GetTransitionTime(actionMechPose.Mechanism, fromPoseName, actionMechPose.ToPoseName);
-            mechPose.TransitionTime = (uint)(t.HasValue ? t.Value : 0);
+            mechPose.TransitionTime = t.HasValue ? t.Value : 0;
 
             if (_activeMode == EventActivationMode.Always)
             {

@@ -84,7 +84,7 @@ namespace RobotStudio.Services.Simulation
 						if (!await actor.BeforeStart())
 							_currentActors.Remove(actor);
 					}
-					ABB.Robotics.RobotStudio.Project.UndoContext.BeginUndoStep();
+					UndoContext.BeginUndoStep();
 					SetState(SimulationState.Running);
 					if (SimRecorder.IsRecording)
 						SimRecorder.SetTime(_simTime);
@@ -99,7 +99,7 @@ namespace RobotStudio.Services.Simulation
 					else
 					{
 						double speedFactor = (Simulator.FullSpeed) ? 1.0 : Simulator.SimulationSpeed;
-						_timer.Interval = (int)((double)Simulator.Resolution / speedFactor);
+						_timer.Interval = (int)(Simulator.Resolution / speedFactor);
 						_timer.Start();
 					}
 				}
@@ -411,13 +411,11 @@ namespace RobotStudio.Services.Simulation
 
 		private double CalcSimTime(double prevSimTime)
 		{
-			return (Math.Floor((prevSimTime + 1e-10) / (double)Simulator.Resolution) + 1) * (double)Simulator.Resolution;
+			return (Math.Floor((prevSimTime + 1e-10) / Simulator.Resolution) + 1) * Simulator.Resolution;
 		}
 
 		private async Task<double> QueryAndSetSimTime(double reqSimTime, double prevSimTime)
 		{
-			double acceptedSimTime = 0.0;
-
 			if (_simulatorState != SimulationState.Running)
 				throw new Exception();
 
@@ -454,7 +452,6 @@ namespace RobotStudio.Services.Simulation
 				ApplicationLogger.LogException(ex);
 				return -1.0;
 			}
-			acceptedSimTime = dAccSimTime;
 			_acceptedSimTime = reqSimTime;
 
 			try
@@ -471,7 +468,7 @@ namespace RobotStudio.Services.Simulation
 			if (ApiServices.Physics != null)
 				await ApiServices.Physics.OnSimulatorStep(dAccSimTime / 1000.0);
 
-			return acceptedSimTime;
+			return dAccSimTime;
 		}
 
 		private async Task<bool> CallActors(Func<ISimulationActor, Task> func, int timeout)
